@@ -152,7 +152,7 @@ public class TileCreatorTests : IDisposable
         Assert.Contains("Android com.example.notes MainActivity", File.ReadAllText(Path.Combine(dir, "Launcher.vbs")));
 
         byte[] link = Link("com.example.notes");
-        Assert.Equal(link, File.ReadAllBytes(Path.Combine(home, "GeneratedFile")));
+        Assert.Equal(link, File.ReadAllBytes(Path.Combine(dir, "GeneratedFile")));
         Assert.True(Holds(link, Encoding.ASCII.GetBytes(Path.GetFileName(dir))));
         Assert.True(Holds(link, LinkName("Notes", 50)));
     }
@@ -199,6 +199,7 @@ public class TileCreatorTests : IDisposable
         GadgetIcon("com.example.web", "Main", Color.Blue);
         GadgetIcon("com.example.local", "Main", Color.Blue);
 
+        // The stub server refuses requests sent in the clear: the list and the app info must come over HTTPS.
         var run = Run("wall");
         Assert.True(run.code == 0, run.output);
         Assert.Equal(2, run.tileDirs.Length);

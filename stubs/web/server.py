@@ -38,11 +38,8 @@ def tls_context():
 
 class Handler(BaseHTTPRequestHandler):
     def do_CONNECT(self):
-        if self.path.rsplit(":", 1)[0] not in HOSTS:
-            return self.send_error(404)
         self.send_response(200, "Connection established")
         self.end_headers()
-        self.wfile.flush()
         self.connection = TLS.wrap_socket(self.connection, server_side=True)
         self.rfile = self.connection.makefile("rb")
         self.wfile = self.connection.makefile("wb")
